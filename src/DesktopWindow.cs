@@ -367,7 +367,7 @@ internal sealed class DesktopWindow : Form
 		// Mark the origin being opened as active before navigating to it.
 		active = origin;
 		var core = browser.CoreWebView2;
-		string destination = origin + "/desktop/desktop.html#/pages/account/index";
+		string destination = origin + SitePolicy.DesktopPath + "#/pages/account/index";
 		var result = new TaskCompletionSource<CoreWebView2NavigationCompletedEventArgs>();
 		ulong? id = null;
 		// Track only the navigation started for this exact destination.
@@ -386,9 +386,9 @@ internal sealed class DesktopWindow : Form
 			// Server-side unavailability and network failures raise SiteUnavailable. Any other
 			// unsuccessful or non-200 result, or a final URL outside the origin, raises
 			// SiteRejected.
-			if (SitePolicy.Unavailable((int)outcome.HttpStatusCode) || outcome.HttpStatusCode == 404 || outcome.HttpStatusCode == 410 || new[] { CoreWebView2WebErrorStatus.Timeout, CoreWebView2WebErrorStatus.ConnectionAborted, CoreWebView2WebErrorStatus.ConnectionReset, CoreWebView2WebErrorStatus.Disconnected, CoreWebView2WebErrorStatus.CannotConnect, CoreWebView2WebErrorStatus.HostNameNotResolved, CoreWebView2WebErrorStatus.ServerUnreachable }.Contains(outcome.WebErrorStatus)) throw new SiteUnavailable();
+			if (SitePolicy.Unavailable(outcome.HttpStatusCode) || outcome.HttpStatusCode == 404 || outcome.HttpStatusCode == 410 || new[] { CoreWebView2WebErrorStatus.Timeout, CoreWebView2WebErrorStatus.ConnectionAborted, CoreWebView2WebErrorStatus.ConnectionReset, CoreWebView2WebErrorStatus.Disconnected, CoreWebView2WebErrorStatus.CannotConnect, CoreWebView2WebErrorStatus.HostNameNotResolved, CoreWebView2WebErrorStatus.ServerUnreachable }.Contains(outcome.WebErrorStatus)) throw new SiteUnavailable();
 			// The final main-frame URL must still be on the approved set.
-			if (!outcome.IsSuccess || (int)outcome.HttpStatusCode != 200 || !SitePolicy.Allowed(core.Source, origin)) throw new SiteRejected(false);
+			if (!outcome.IsSuccess || outcome.HttpStatusCode != 200 || !SitePolicy.Allowed(core.Source, origin)) throw new SiteRejected(false);
 		}
 		finally
 		{

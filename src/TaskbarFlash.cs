@@ -43,7 +43,7 @@ internal static class TaskbarFlash {
         // straight after the call so nothing overwrites it.
         var before = FlashWindowEx(ref info);
         return "FlashWindowEx hwnd=0x" + top.ToInt64().ToString("x")
-         + " flags=0x" + info.Flags.ToString("x") + " count=3 captionActiveBefore="
+         + " flags=0x" + info.Flags.ToString("x") + " count=" + info.Count + " captionActiveBefore="
          + before + " lastError=" + Marshal.GetLastWin32Error();
     }
 
