@@ -195,12 +195,12 @@ internal sealed class DesktopWindow : Form
 			}
 		};
 		core.NewWindowRequested += async (_, args) => await OpenSupportWindow(args);
-		var script = new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream("desktop-chrome.css"));
+		var stylesheet = new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream("desktop-chrome.css"));
 		string css;
 		// The CSS is serialized into a JavaScript string literal, so quotes and line breaks in it
 		// cannot end the string.
-		try { css = new JavaScriptSerializer().Serialize(script.ReadToEnd()); }
-		finally { script.Dispose(); }
+		try { css = new JavaScriptSerializer().Serialize(stylesheet.ReadToEnd()); }
+		finally { stylesheet.Dispose(); }
 		// The script runs only in the top-level desktop page. The flag it defines cannot be
 		// reassigned, and the style is added once, on DOMContentLoaded.
 		await core.AddScriptToExecuteOnDocumentCreatedAsync("if(window === top && location.pathname === '/desktop/desktop.html'){Object.defineProperty(window,'__TALNETIA_WEBVIEW2_SUPPORT__',{value:true});document.addEventListener('DOMContentLoaded',()=>{const style=document.createElement('style');style.textContent=" + css + ";document.head.append(style);},{once:true});}");
@@ -224,11 +224,11 @@ internal sealed class DesktopWindow : Form
 		await start;
 	}
 
-	private void HandleSupportReply(string origin)
+	private void HandleSupportReply(string source)
 	{
 		bool minimized = WindowState == FormWindowState.Minimized || TaskbarFlash.IsMinimized(Handle);
 		bool seen = !minimized && TaskbarFlash.IsForeground(Handle);
-		SupportLog.Write("support reply from=" + origin + " minimized=" + minimized + " foreground=" + seen);
+		SupportLog.Write("support reply from=" + source + " minimized=" + minimized + " foreground=" + seen);
 		bool audible = SupportChime.Play();
 		// The page is acknowledged only when the chime actually played.
 		if (audible) PostSupportMessage("talnetia-support-ack");
@@ -513,13 +513,13 @@ internal sealed class DesktopWindow : Form
 		bool failed = false;
 		try
 		{
-			string[] manual = await policy.Check(origin);
+			string[] config = await policy.Check(origin);
 			// The origin may have changed or a reconnect may have started during the check, so a
 			// stale result is discarded.
 			if (IsDisposed || active != origin || busy) return;
 			// An origin missing from the check result still passes while the
 			// signed routes vouch for it.
-			if (!manual.Contains(origin) && !routes.Signed(origin, DateTimeOffset.UtcNow)) throw new SiteRejected(false);
+			if (!config.Contains(origin) && !routes.Signed(origin, DateTimeOffset.UtcNow)) throw new SiteRejected(false);
 			if (failures > 0) SupportLog.Write("entry health recovered " + origin);
 			failures = 0;
 			if (message.Text.StartsWith("已自动切换", StringComparison.Ordinal)) Status("", false, false, true);

@@ -123,10 +123,10 @@ internal sealed class EntryRoutes {
                 // check is ignored rather than rejected.
                 if (lines.Length >= 2 && long.TryParse(lines[0], NumberStyles.None, CultureInfo.InvariantCulture, out seq) && seq >= 1 && Regex.IsMatch(lines[1], "^[0-9a-f]{64}$")) {
                     lock (gate) {
-        highWater = new HighWater {
-            Seq = seq,
-            Sha256 = lines[1]
-        };
+                        highWater = new HighWater {
+                            Seq = seq,
+                            Sha256 = lines[1]
+                        };
                         knownHosts = lines.Skip(2).Where(h => EntryManifest.Host.IsMatch(h)).Distinct(StringComparer.Ordinal).Take(MaxKnownHosts).ToList();
                     }
                 }
@@ -205,11 +205,11 @@ internal sealed class EntryRoutes {
     // Probes the candidates in batches of the given size and returns the first
     // healthy one in candidate order, or null when none responds.
     internal static async Task<string> FirstHealthy(IList<string> candidates, int parallel, Func<string, Task<bool>> probe, ISet<string> skip = null) {
-        var batch = candidates.Where(c => skip == null || !skip.Contains(c)).ToList();
+        var pending = candidates.Where(c => skip == null || !skip.Contains(c)).ToList();
         // A parallel value of zero or less is treated as one. For example, five candidates with
         // parallel 3 run as batches of three and two.
-        for (int offset = 0; offset < batch.Count; offset += Math.Max(1, parallel)) {
-            var slice = batch.Skip(offset).Take(Math.Max(1, parallel)).ToList();
+        for (int offset = 0; offset < pending.Count; offset += Math.Max(1, parallel)) {
+            var slice = pending.Skip(offset).Take(Math.Max(1, parallel)).ToList();
             bool[] values = await Task.WhenAll(slice.Select(async origin => {
                 try { return await probe(origin); } catch (Exception) { return false; }
             }));
