@@ -229,9 +229,8 @@ internal sealed class DesktopWindow : Form
 		bool minimized = WindowState == FormWindowState.Minimized || TaskbarFlash.IsMinimized(Handle);
 		bool seen = !minimized && TaskbarFlash.IsForeground(Handle);
 		SupportLog.Write("support reply from=" + source + " minimized=" + minimized + " foreground=" + seen);
-		bool audible = SupportChime.Play();
 		// The page is acknowledged only when the chime actually played.
-		if (audible) PostSupportMessage("talnetia-support-ack");
+		if (SupportChime.Play()) PostSupportMessage("talnetia-support-ack");
 		// The chime plays even when the window is in front. The balloon and taskbar flash appear
 		// only when the user is not already looking at the window.
 		if (seen) return;
@@ -342,12 +341,9 @@ internal sealed class DesktopWindow : Form
 			ConfigureWebView(childCore);
 			// Child navigations are judged against the origin captured when the popup was
 			// requested, not the current active origin.
-			EventHandler<CoreWebView2NavigationStartingEventArgs> enforce = (_, next) => next.Cancel = !SitePolicy.SupportAllowed(next.Uri, origin);
-			EventHandler<CoreWebView2NewWindowRequestedEventArgs> nested = async (_, next) => await OpenSupportWindow(next);
-			EventHandler<object> close = (_, next) => { if (!child.IsDisposed) child.Close(); };
-			childCore.NavigationStarting += enforce;
-			childCore.NewWindowRequested += nested;
-			childCore.WindowCloseRequested += close;
+			childCore.NavigationStarting += (_, next) => next.Cancel = !SitePolicy.SupportAllowed(next.Uri, origin);
+			childCore.NewWindowRequested += async (_, next) => await OpenSupportWindow(next);
+			childCore.WindowCloseRequested += (_, next) => { if (!child.IsDisposed) child.Close(); };
 			args.NewWindow = childCore;
 		}
 		catch (Exception) { child.Dispose(); }
