@@ -4,7 +4,6 @@
 // script, so no page messages, popups, permission requests or window.close ever arrive.
 #pragma warning disable 67, 649
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -113,7 +112,6 @@ namespace Microsoft.Web.WebView2.Core
         private static readonly HttpClient client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
         private static long lastId;
         private readonly Action<string> show;
-        private readonly List<string> documentScripts = new List<string>();
         private CancellationTokenSource inFlight;
 
         internal CoreWebView2(CoreWebView2Environment environment, Action<string> show)
@@ -148,11 +146,7 @@ namespace Microsoft.Web.WebView2.Core
 
         public Task<string> ExecuteScriptAsync(string javaScript) { return Task.FromResult("null"); }
 
-        public Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript)
-        {
-            documentScripts.Add(javaScript);
-            return Task.FromResult("script-" + documentScripts.Count);
-        }
+        public Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript) { return Task.FromResult(""); }
 
         public void PostWebMessageAsString(string webMessageAsString) { }
 
